@@ -11,6 +11,9 @@ namespace Shared
 {
     static class AccountRight
     {
+        internal const string SeDenyServiceLogonRight = "SeDenyServiceLogonRight";
+
+        internal const string SeDenyInteractiveLogonRight = "SeDenyInteractiveLogonRight";
 
         [StructLayout(LayoutKind.Sequential)]
         private struct LSA_UNICODE_STRING

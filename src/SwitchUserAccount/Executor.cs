@@ -145,7 +145,7 @@ namespace SwitchUserAccount
         }
 
         internal static Executor SvcInstall(string module, bool verbose,
-            int? killOnError)
+            int? killOnError = null)
         {
             if (verbose)
                 Console.WriteLine("Installing \"{0}\" as a Windows service...",
@@ -187,7 +187,7 @@ namespace SwitchUserAccount
         }
 
         internal static Executor SvcUninstall(string module, bool verbose,
-            int? killOnError)
+            int? killOnError = null)
         {
             if (verbose)
                 Console.WriteLine("Uninstalling \"{0}\" as a service...", module);

@@ -128,6 +128,10 @@ namespace SwitchUserAccount
 
         private void CheckArgs(string[] args)
         {
+            if (args.Length == 0)
+            {
+                Usage();
+            }
             for (int i = 0; i < args.Length; i++)
             {
                 if (args[i].Equals("-newUser", StringComparison.InvariantCulture))
@@ -145,7 +149,7 @@ namespace SwitchUserAccount
                     // run with code 5.
                     DomainType domain = Account.DetermineDomain(m_newUserAccountName, out dummy, out dummy2);
                     AccountType type = Account.DetermineType(m_newUserAccountName);
-                    if (domain != DomainType.SelfDomain)
+                    if (domain != DomainType.None)
                     {
                         m_io.WriteLine("Please, do not provide a user name with a domain part.");
                         if (dummy != null)
@@ -642,7 +646,7 @@ namespace SwitchUserAccount
                     ok = Account.AnalyzeUserAccount(m_newUserAccountName, out m_newUserSamName, out m_newUserSid, out m_newUserType);
                 }
 
-                if (!ok || m_newUserType == AccountType.UnknownUser)
+                if (!ok || m_newUserType == AccountType.Unuseable)
                 {
                     m_io.WriteLine("The account \"{0}\" cannot be used.", m_newUserAccountName);
                     return false;
