@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 
 namespace SwitchUserAccount.Tests
 {
@@ -34,16 +36,78 @@ namespace SwitchUserAccount.Tests
         /// </summary>
         internal static int ExitCode(int code) => code & 0xFF;
 
+        internal const int NormalAccount = 0x201;      // UF_SCRIPT | UF_NORMAL_ACCOUNT
+
+        internal const int AccountDisable = 0x2;       // UF_ACCOUNTDISABLE
+
+        internal string ExactiveUserFile => Path.Combine(Windir, "users", "ExactiveUser");
+
+        internal string ServiceFile => Path.Combine(Windir, "services", "Exactive");
+
+        internal void AddExactiveUser(int userFlags)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(ExactiveUserFile));
+            File.WriteAllText(ExactiveUserFile,
+                "UserFlags=" + userFlags + "\nObjectSid=S-1-5-21-1004336348-1177238915-682003330-1001\n");
+        }
+
+        internal void AddService(string account, string status)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(ServiceFile));
+            File.WriteAllText(ServiceFile, "DisplayName=Exactive Service\nPath=\"" + Windir
+                + "/Exactive/bin/InstrumentService.exe\"\nServiceAccountName=" + account + "\nStatus=" + status + "\n");
+        }
+
+        /// <summary>
+        /// One field of a record of the machine, or null when the record or the field is missing.
+        /// </summary>
+        internal static string Field(string file, string key)
+        {
+            if (!File.Exists(file))
+                return null;
+            foreach (string line in File.ReadAllLines(file))
+                if (line.StartsWith(key + "="))
+                    return line.Substring(key.Length + 1);
+            return null;
+        }
+
+        /// <summary>
+        /// Mono keeps the values of a registry key in values.xml in the key's folder.
+        /// </summary>
+        internal string ExactiveRegistryValues()
+        {
+            string file = Path.Combine(Root, "registry", "LocalMachine", "software", "brimerel exactive", "values.xml");
+            return File.Exists(file) ? File.ReadAllText(file) : "";
+        }
+
         internal (int Code, string Output) Run(params string[] args)
         {
-            ProcessStartInfo start = new ProcessStartInfo("mono")
+            return Execute("mono", ProgramCommand(args));
+        }
+
+        /// <summary>
+        /// Runs the program as the user nobody, who is no administrator.
+        /// </summary>
+        internal (int Code, string Output) RunAsUser(params string[] args)
+        {
+            string[] command = new[] { "--reuid=nobody", "--regid=nogroup", "--clear-groups", "mono" };
+            return Execute("setpriv", command.Concat(ProgramCommand(args)));
+        }
+
+        static IEnumerable<string> ProgramCommand(string[] args)
+        {
+            return new[] { Path.Combine(ProgramFolder, "SwitchUserAccount.exe") }.Concat(args);
+        }
+
+        (int Code, string Output) Execute(string command, IEnumerable<string> args)
+        {
+            ProcessStartInfo start = new ProcessStartInfo(command)
             {
                 RedirectStandardInput = true,
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,
                 UseShellExecute = false,
             };
-            start.ArgumentList.Add(Path.Combine(ProgramFolder, "SwitchUserAccount.exe"));
             foreach (string arg in args)
                 start.ArgumentList.Add(arg);
             start.Environment["windir"] = Windir;
