@@ -787,7 +787,7 @@ namespace SwitchUserAccount
 
             // "ExactiveUser" cannot be deleted while the service still runs under it and no other
             // account is chosen.
-            if (m_newUserInfo == null && m_currentUserType == AccountType.ExactiveUser && m_deleteExactiveUser)
+            if (m_newUserAccountName == null && m_currentUserType == AccountType.ExactiveUser && m_deleteExactiveUser)
             {
                 m_io.WriteLine("Cannot delete the account \"{0}\" because it is used for running the Windows service.",
                     "ExactiveUser");
@@ -1628,10 +1628,10 @@ namespace SwitchUserAccount
             bool result = Step11x(oldAccountName, oldPassword);
 
             // Step 11y
-            result = Step11y() || result;
+            result = Step11y() && result;
 
             // Step 11z
-            result = Step11z() || result;
+            result = Step11z() && result;
 
             return result;
         }

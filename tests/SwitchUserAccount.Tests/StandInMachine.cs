@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using Xunit;
 
 namespace SwitchUserAccount.Tests
 {
@@ -12,13 +13,13 @@ namespace SwitchUserAccount.Tests
     /// </summary>
     sealed class StandInMachine : IDisposable
     {
-        // bin/<Configuration>/net10.0 of this project; the program is built in the same
-        // configuration.
+        // bin/<Configuration>/net10.0 of this project; the program and the stand-ins are built in
+        // the same configuration.
         static readonly DirectoryInfo TestOutput = new DirectoryInfo(AppContext.BaseDirectory);
 
-        internal static readonly string ProgramFolder = Path.GetFullPath(Path.Combine(
-            TestOutput.FullName, "..", "..", "..", "..", "..", "src", "SwitchUserAccount", "bin",
-            TestOutput.Parent.Name, "net48"));
+        static readonly string RepositoryRoot = Path.GetFullPath(Path.Combine(TestOutput.FullName, "..", "..", "..", "..", ".."));
+
+        static readonly string ProgramFile = BuildOutput("src/SwitchUserAccount", "SwitchUserAccount.exe");
 
         internal StandInMachine()
         {
@@ -59,6 +60,25 @@ namespace SwitchUserAccount.Tests
         }
 
         /// <summary>
+        /// Puts installutil and the service's program in place, with the service's instrument and
+        /// log folders, and installs the service as the software's setup does.
+        /// </summary>
+        internal void InstallService()
+        {
+            string installUtil = Path.Combine(Windir, "Microsoft.NET", "Framework", "v4.0.30319", "installutil.exe");
+            string module = Path.Combine(Windir, "Exactive", "bin", "InstrumentService.exe");
+            Directory.CreateDirectory(Path.GetDirectoryName(installUtil));
+            Directory.CreateDirectory(Path.GetDirectoryName(module));
+            Directory.CreateDirectory(Path.Combine(Windir, "Instruments"));
+            Directory.CreateDirectory(Path.Combine(Windir, "Logs"));
+            File.Copy(BuildOutput("stubs/installutil", "installutil.exe"), installUtil);
+            File.Copy(BuildOutput("stubs/InstrumentService", "InstrumentService.exe"), module);
+
+            var run = Execute("mono", new[] { installUtil, "/LogFile=", "/LogToConsole=false", "/unattended", module });
+            Assert.True(run.Code == 0, run.Output);
+        }
+
+        /// <summary>
         /// One field of a record of the machine, or null when the record or the field is missing.
         /// </summary>
         internal static string Field(string file, string key)
@@ -82,7 +102,7 @@ namespace SwitchUserAccount.Tests
 
         internal (int Code, string Output) Run(params string[] args)
         {
-            return Execute("mono", ProgramCommand(args));
+            return Execute("mono", new[] { ProgramFile }.Concat(args));
         }
 
         /// <summary>
@@ -90,16 +110,24 @@ namespace SwitchUserAccount.Tests
         /// </summary>
         internal (int Code, string Output) RunAsUser(params string[] args)
         {
-            string[] command = new[] { "--reuid=nobody", "--regid=nogroup", "--clear-groups", "mono" };
-            return Execute("setpriv", command.Concat(ProgramCommand(args)));
+            return Execute("setpriv", new[] { "--reuid=nobody", "--regid=nogroup", "--clear-groups", "mono", ProgramFile }.Concat(args));
         }
 
-        static IEnumerable<string> ProgramCommand(string[] args)
+        /// <summary>
+        /// Runs the program in a pseudo-terminal, where it reads the keys as typed.
+        /// </summary>
+        internal (int Code, string Output) RunInTerminal(string keys, params string[] args)
         {
-            return new[] { Path.Combine(ProgramFolder, "SwitchUserAccount.exe") }.Concat(args);
+            string command = string.Join(" ", new[] { "mono", ProgramFile }.Concat(args).Select(arg => "'" + arg + "'"));
+            return Execute("script", new[] { "-qec", command, "/dev/null" }, keys);
         }
 
-        (int Code, string Output) Execute(string command, IEnumerable<string> args)
+        static string BuildOutput(string project, string file)
+        {
+            return Path.Combine(RepositoryRoot, project, "bin", TestOutput.Parent.Name, "net48", file);
+        }
+
+        (int Code, string Output) Execute(string command, IEnumerable<string> args, string input = "")
         {
             ProcessStartInfo start = new ProcessStartInfo(command)
             {
@@ -112,9 +140,11 @@ namespace SwitchUserAccount.Tests
                 start.ArgumentList.Add(arg);
             start.Environment["windir"] = Windir;
             start.Environment["MONO_REGISTRY_PATH"] = Path.Combine(Root, "registry");
+            start.Environment["TERM"] = "xterm";
 
             using (Process process = Process.Start(start))
             {
+                process.StandardInput.Write(input);
                 process.StandardInput.Close();
                 var stderr = process.StandardError.ReadToEndAsync();
                 string output = process.StandardOutput.ReadToEnd() + stderr.Result;
