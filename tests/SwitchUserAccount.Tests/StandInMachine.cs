@@ -106,11 +106,17 @@ namespace SwitchUserAccount.Tests
         }
 
         /// <summary>
-        /// Runs the program as the user nobody, who is no administrator.
+        /// Runs the program as the user nobody, who is no administrator, from a copy of its build
+        /// output inside the machine's folder, which nobody can read wherever the checkout is.
         /// </summary>
         internal (int Code, string Output) RunAsUser(params string[] args)
         {
-            return Execute("setpriv", new[] { "--reuid=nobody", "--regid=nogroup", "--clear-groups", "mono", ProgramFile }.Concat(args));
+            string program = Path.Combine(Root, "program");
+            Directory.CreateDirectory(program);
+            foreach (string file in Directory.GetFiles(Path.GetDirectoryName(ProgramFile)))
+                File.Copy(file, Path.Combine(program, Path.GetFileName(file)));
+            return Execute("setpriv", new[] { "--reuid=nobody", "--regid=nogroup", "--clear-groups", "mono",
+                Path.Combine(program, Path.GetFileName(ProgramFile)) }.Concat(args));
         }
 
         /// <summary>
