@@ -511,7 +511,8 @@ namespace Shared
             sid = null;
 
             string domain, user;
-            DomainType domainType = DetermineDomain(acct, out domain, out user);
+            // A null name is split as an empty one; DetermineType below returns Unuseable for it.
+            DomainType domainType = DetermineDomain(acct ?? "", out domain, out user);
 
             // DetermineDomain runs again inside DetermineType; both are pure, so the two results
             // agree.

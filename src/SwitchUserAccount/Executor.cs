@@ -84,8 +84,9 @@ namespace SwitchUserAccount
                 return;
             }
 
-            // Reads are cancelled only after WaitForExit(int) returned true, so lines still
-            // buffered in the callbacks may be dropped.
+            // WaitForExit(int) returning true does not wait for the asynchronous reads; the call
+            // without a timeout does, so no line still buffered in the callbacks is dropped.
+            process.WaitForExit();
             process.CancelErrorRead();
             process.CancelOutputRead();
             m_returnCode = process.ExitCode;
@@ -237,9 +238,11 @@ namespace SwitchUserAccount
         /// </summary>
         void process_OutputDataReceived(object sender, DataReceivedEventArgs e)
         {
-            if (e == null || e.Data == null)
+            // On a timeout m_stdout becomes null while lines may still arrive; they are dropped.
+            StringBuilder stdout = m_stdout;
+            if (e == null || e.Data == null || stdout == null)
                 return;
-            m_stdout.Append(e.Data + "\n");
+            stdout.Append(e.Data + "\n");
         }
 
         void process_ErrorDataReceived(object sender, DataReceivedEventArgs e)

@@ -178,7 +178,8 @@ namespace SwitchUserAccount
 
                             // A switch in the password position means the password was left out.
                             if (m_newUserAccountPassword.Equals("-deleteExactiveUser", StringComparison.InvariantCultureIgnoreCase) ||
-                                m_newUserAccountPassword.Equals("-newUser", StringComparison.InvariantCultureIgnoreCase))
+                                m_newUserAccountPassword.Equals("-newUser", StringComparison.InvariantCultureIgnoreCase) ||
+                                m_newUserAccountPassword.Equals("-force", StringComparison.InvariantCultureIgnoreCase))
                             {
                                 Usage();
                             }
@@ -1078,7 +1079,9 @@ namespace SwitchUserAccount
             try
             {
                 oldAccountName = GetWindowsServiceInstallationAccountName(true, false, false);
-                oldPassword = GetWindowsServiceInstallationAccountPassword(true, true);
+                // The stored password of any account, null when none is stored, so the rollback
+                // puts back exactly what the registry held.
+                oldPassword = GetVariable(RegistryWindowsServiceInstallationPassword, true, true);
 
                 string msg;
 

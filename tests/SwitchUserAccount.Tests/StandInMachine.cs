@@ -94,10 +94,21 @@ namespace SwitchUserAccount.Tests
         /// <summary>
         /// Mono keeps the values of a registry key in values.xml in the key's folder.
         /// </summary>
+        string ExactiveRegistryFile => Path.Combine(Root, "registry", "LocalMachine", "software", "brimerel exactive", "values.xml");
+
         internal string ExactiveRegistryValues()
         {
-            string file = Path.Combine(Root, "registry", "LocalMachine", "software", "brimerel exactive", "values.xml");
-            return File.Exists(file) ? File.ReadAllText(file) : "";
+            return File.Exists(ExactiveRegistryFile) ? File.ReadAllText(ExactiveRegistryFile) : "";
+        }
+
+        /// <summary>
+        /// Records a local account and its password for the service, as a switch to that account does.
+        /// </summary>
+        internal void RecordServiceAccount(string name, string password)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(ExactiveRegistryFile));
+            File.WriteAllText(ExactiveRegistryFile, "<values>\n<value name=\"ExactiveUserName\"\ntype=\"string\">" + name
+                + "</value>\n<value name=\"ExactiveUserPassword\"\ntype=\"string\">" + password + "</value>\n</values>\n");
         }
 
         internal (int Code, string Output) Run(params string[] args)

@@ -82,6 +82,24 @@ namespace SwitchUserAccount.Tests
         }
 
         [Fact]
+        public void RollbackKeepsThePasswordOfTheLocalAccountTheServiceRanUnder()
+        {
+            using (StandInMachine machine = new StandInMachine())
+            {
+                machine.RecordServiceAccount("svcUser", "Secret1");
+                machine.InstallService();
+                Directory.Delete(Path.Combine(machine.Windir, "Logs"));
+
+                var run = machine.Run("-newUser", "LocalSystem", "-force");
+
+                Assert.Contains("Rolling back...", run.Output);
+                Assert.Equal(@".\svcUser", StandInMachine.Field(machine.ServiceFile, "ServiceAccountName"));
+                Assert.Contains(@"<value name=""ExactiveUserPassword""
+type=""string"">Secret1</value>", machine.ExactiveRegistryValues());
+            }
+        }
+
+        [Fact]
         public void AnsweringNoLeavesEverythingAsItWas()
         {
             using (StandInMachine machine = new StandInMachine())
