@@ -175,6 +175,7 @@ namespace Shared
                     lsaPrivs[0].Length = (ushort)((privilege.Length) * 2);
                     lsaPrivs[0].MaximumLength = (ushort)(lsaPrivs[0].Length + 2);
                     LsaAddAccountRights(policyHandle, sid, lsaPrivs, 1);
+                    Marshal.FreeHGlobal(lsaPrivs[0].Buffer);
                 }
                 finally
                 {
